@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace ChromeSettingsTool.Tests
@@ -28,7 +29,12 @@ namespace ChromeSettingsTool.Tests
             Directory.Delete(tempDir, true);
         }
 
-        private static (int exitCode, string output, string log) Run(string input, params string[] args)
+        private static (int exitCode, string output, string log) Run(params string[] args)
+        {
+            return Run(process => { }, args);
+        }
+
+        private static (int exitCode, string output, string log) Run(Action<Process> interact, params string[] args)
         {
             string logBefore = File.Exists(LogFile) ? File.ReadAllText(LogFile) : "";
             var info = new ProcessStartInfo("dotnet")
@@ -44,7 +50,7 @@ namespace ChromeSettingsTool.Tests
             }
             using (var process = Process.Start(info))
             {
-                process.StandardInput.Write(input);
+                interact(process);
                 process.StandardInput.Close();
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
@@ -58,7 +64,7 @@ namespace ChromeSettingsTool.Tests
         {
             string[] original = File.ReadAllLines(file);
 
-            var result = Run("", "/silent", "file=" + file);
+            var result = Run("/silent", "file=" + file);
 
             Assert.Equal(0, result.exitCode);
             Assert.Contains("updated successfully", result.output);
@@ -74,10 +80,22 @@ namespace ChromeSettingsTool.Tests
         [Fact]
         public void ApplyWithoutSilentWaitsForEnter()
         {
-            var result = Run("\n", "file=" + file);
+            byte[] original = File.ReadAllBytes(file);
+
+            var result = Run(process =>
+            {
+                string line;
+                while ((line = process.StandardOutput.ReadLine()) != null && !line.Contains("press ENTER key"))
+                {
+                }
+                Assert.NotNull(line);
+                Thread.Sleep(500);
+                Assert.Equal(original, File.ReadAllBytes(file));
+                process.StandardInput.WriteLine();
+            }, "file=" + file);
 
             Assert.Equal(0, result.exitCode);
-            Assert.Contains("press ENTER key", result.output);
+            Assert.Contains("updated successfully", result.output);
             Assert.Contains("\"tds\": false,", File.ReadAllText(file));
         }
 
@@ -86,8 +104,8 @@ namespace ChromeSettingsTool.Tests
         {
             byte[] original = File.ReadAllBytes(file);
 
-            Run("", "/silent", "file=" + file);
-            var result = Run("", "/u", "file=" + file);
+            Run("/silent", "file=" + file);
+            var result = Run("/u", "file=" + file);
 
             Assert.Equal(0, result.exitCode);
             Assert.Equal(original, File.ReadAllBytes(file));
@@ -96,7 +114,7 @@ namespace ChromeSettingsTool.Tests
         [Fact]
         public void HelpPrintsUsageAndWritesNoLog()
         {
-            var result = Run("", "/?");
+            var result = Run("/?");
 
             Assert.Equal(0, result.exitCode);
             Assert.Contains("ChromeSettingsTool [/u] [/verbose] [/silent] [file=fullFileName]", result.output);
@@ -106,8 +124,8 @@ namespace ChromeSettingsTool.Tests
         [Fact]
         public void LogGetsTimestampedBlockAndDebugLinesOnlyWithVerbose()
         {
-            var quiet = Run("", "/silent", "file=" + file);
-            var verbose = Run("", "/silent", "/verbose", "file=" + file);
+            var quiet = Run("/silent", "file=" + file);
+            var verbose = Run("/silent", "/verbose", "file=" + file);
 
             foreach (var result in new[] { quiet, verbose })
             {
@@ -127,16 +145,16 @@ namespace ChromeSettingsTool.Tests
         public void FailuresExitWithMinusOneAndLeaveFileUnchanged()
         {
             string missing = Path.Combine(tempDir, "missing");
-            var result = Run("", "/silent", "file=" + missing);
+            var result = Run("/silent", "file=" + missing);
             Assert.Equal(255, result.exitCode);
             Assert.Contains("Chrome settings file was not found", result.output);
             Assert.Contains("Chrome settings file was not found", result.log);
 
-            Assert.Equal(255, Run("", "/u", "file=" + missing).exitCode);
+            Assert.Equal(255, Run("/u", "file=" + missing).exitCode);
 
             byte[] original = File.ReadAllBytes(file);
             File.SetAttributes(file, FileAttributes.ReadOnly);
-            result = Run("", "/silent", "file=" + file);
+            result = Run("/silent", "file=" + file);
             Assert.Equal(255, result.exitCode);
             Assert.Contains("User do not have permissions", result.output);
             Assert.Equal(original, File.ReadAllBytes(file));
@@ -148,7 +166,7 @@ namespace ChromeSettingsTool.Tests
             {
                 try
                 {
-                    result = Run("", "/silent", "file=" + file);
+                    result = Run("/silent", "file=" + file);
                     Assert.Equal(255, result.exitCode);
                     Assert.Contains("is running", result.output);
                     Assert.Equal(original, File.ReadAllBytes(file));
