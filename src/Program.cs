@@ -162,7 +162,14 @@ namespace ChromeSettingsTool
 
             foreach (String line in lines)
             {
-                if (startAppend)
+                // The block's closing brace, or an entry that is already there, ends the scan
+                // with nothing inserted.
+                if (startAppend && (line.TrimStart().StartsWith("}") || line.Contains(TD_PROTOCOL_HANDLER)))
+                {
+                    startAppend = false;
+                    finished = true;
+                }
+                else if (startAppend)
                 {
                     // Takes the first character after the line's first quote, i.e. the first
                     // letter of the scheme key, so that the two entries can be placed in
@@ -170,7 +177,7 @@ namespace ChromeSettingsTool
                     String lastChar = line.Substring(line.IndexOf("\"") + 1, 1);
                     // Inserts before the first key that sorts after "t". For example, with "tel"
                     // then "zoom", "tel" is kept and the two entries go in just before "zoom". If
-                    // no later key sorts after "t", nothing is inserted.
+                    // no key in the block sorts after "t", nothing is inserted.
                     if (lastChar.CompareTo("t") > 0)
                     {
                         // Nine spaces match the indentation of the entries inside the
@@ -245,7 +252,15 @@ namespace ChromeSettingsTool
             // The log is placed next to the executable, not in the current working directory.
             String currentDirectory = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
             string dir = Path.Combine(currentDirectory, LOG_FILE_NAME);
-            File.AppendAllText(dir, log.ToString());
+            try
+            {
+                File.AppendAllText(dir, log.ToString());
+            }
+            catch (Exception ex)
+            {
+                // A log that cannot be written does not change the run's result or exit code.
+                Console.WriteLine(String.Format("Log file could not be written: {0}", ex.Message));
+            }
         }
     }
 }

@@ -75,6 +75,13 @@ namespace ChromeSettingsTool.Tests
             Assert.Contains("\"zoom\"", lines[tel + 3]);
             Assert.Equal(original, lines.Where((l, i) => i != tel + 1 && i != tel + 2));
             Assert.Single(lines, l => l.Contains("\"td\""));
+
+            // No key in the first block sorts after "t": nothing is inserted, not even in the
+            // later block.
+            File.WriteAllText(file, File.ReadAllText(Stub).Replace(",\n         \"zoom\": false", ""));
+            original = File.ReadAllLines(file);
+            Assert.Equal(0, Run("/silent", "file=" + file).exitCode);
+            Assert.Equal(original, File.ReadAllLines(file));
         }
 
         [Fact]
@@ -139,6 +146,22 @@ namespace ChromeSettingsTool.Tests
             Assert.Contains("Run options: [removeSettings=False; verbose=True", verbose.log);
             Assert.Contains("settings file found!", verbose.output);
             Assert.Contains("settings file found!", verbose.log);
+
+            // A log that cannot be written leaves the run's result and exit code as they are.
+            string savedLog = Path.Combine(tempDir, "saved.log");
+            File.Move(LogFile, savedLog);
+            Directory.CreateDirectory(LogFile);
+            try
+            {
+                var result = Run("/silent", "file=" + file);
+                Assert.Equal(0, result.exitCode);
+                Assert.Contains("updated successfully", result.output);
+            }
+            finally
+            {
+                Directory.Delete(LogFile);
+                File.Move(savedLog, LogFile);
+            }
         }
 
         [Fact]
