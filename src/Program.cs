@@ -114,7 +114,7 @@ namespace ChromeSettingsTool
 
                 LogMessage("Read data from file...", LogLevel.Debug);
                 var lines = File.ReadAllLines(file);
-                String[] resultLines = ApplyChromeSetttings(lines);
+                String[] resultLines = ApplyChromeSettings(lines);
 
                 LogMessage("Writing data to file...", LogLevel.Debug);
                 File.WriteAllLines(file, resultLines);
@@ -154,7 +154,7 @@ namespace ChromeSettingsTool
         /// Works line by line on the settings text rather than parsing it as JSON. It depends on
         /// each scheme entry being on its own line.
         /// </summary>
-        private static String[] ApplyChromeSetttings(String[] lines)
+        private static String[] ApplyChromeSettings(String[] lines)
         {
             bool startAppend = false;
             bool finished = false;
