@@ -174,11 +174,11 @@ namespace ChromeSettingsTool
                     // Takes the first character after the line's first quote, i.e. the first
                     // letter of the scheme key, so that the two entries can be placed in
                     // alphabetical order.
-                    String lastChar = line.Substring(line.IndexOf("\"") + 1, 1);
+                    String keyFirstLetter = line.Substring(line.IndexOf("\"") + 1, 1);
                     // Inserts before the first key that sorts after "t". For example, with "tel"
                     // then "zoom", "tel" is kept and the two entries go in just before "zoom". If
                     // no key in the block sorts after "t", nothing is inserted.
-                    if (lastChar.CompareTo("t") > 0)
+                    if (keyFirstLetter.CompareTo("t") > 0)
                     {
                         // Nine spaces match the indentation of the entries inside the
                         // "excluded_schemes" object.
