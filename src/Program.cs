@@ -250,11 +250,11 @@ namespace ChromeSettingsTool
         private static void WriteLog()
         {
             // The log is placed next to the executable, not in the current working directory.
-            String currentDirectory = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-            string dir = Path.Combine(currentDirectory, LOG_FILE_NAME);
+            String exeDirectory = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+            string logFile = Path.Combine(exeDirectory, LOG_FILE_NAME);
             try
             {
-                File.AppendAllText(dir, log.ToString());
+                File.AppendAllText(logFile, log.ToString());
             }
             catch (Exception ex)
             {
