@@ -142,7 +142,7 @@ namespace ChromeSettingsTool
             foreach (Process p in processes)
             {
                 // ProcessName has no ".exe" suffix, and the comparison ignores case.
-                if ((String.Compare(p.ProcessName, CHROME_PROCESS, ignoreCase: true) == 0))
+                if (String.Compare(p.ProcessName, CHROME_PROCESS, ignoreCase: true) == 0)
                 {
                     LogMessage("Chrome settings failed!", LogLevel.Error);
                     throw new Exception(String.Format("Process: {0} ID: {1} is running. please close all chrome browser instances", p.ProcessName, p.Id));
